@@ -32,7 +32,7 @@ public sealed class DeletedRules : IRuleSet
         // entirely.
         foreach (var d in ctx.Package.RecycleBin.Where(r => ctx.SinceBoot(r.DeletedUtc)))
         {
-            var name = Path.GetFileName(d.OriginalPath);
+            var name = Heuristics.FileName(d.OriginalPath);
             // Only executable, script, archive and driver extensions count; anything else in the
             // bin is skipped silently.
             if (!Interesting(name)) continue;
@@ -58,7 +58,7 @@ public sealed class DeletedRules : IRuleSet
         foreach (var g in ctx.Package.Pca.Where(p => ctx.SinceBoot(p.TimeUtc)).GroupBy(p => p.Path, StringComparer.OrdinalIgnoreCase))
         {
             var p = g.OrderByDescending(x => x.TimeUtc).First();
-            var name = Path.GetFileName(p.Path);
+            var name = Heuristics.FileName(p.Path);
 
             // A missing file is reported as deleted and the risky-tool check is skipped for it, so
             // one path never yields both findings.
@@ -119,7 +119,7 @@ public sealed class DeletedRules : IRuleSet
                 Severity = pf.Count >= 5 ? Severity.Critical : Severity.Suspicious,
                 Scope = ctx.ScopeOf(pf.Min(e => e.TimeUtc)), TimeUtc = pf.Min(e => e.TimeUtc),
                 Title = $"{pf.Count} file Prefetch cancellati in questo avvio",
-                Detail = string.Join(", ", pf.Take(15).Select(e => Path.GetFileName(e.Path))) + (pf.Count > 15 ? "…" : ""),
+                Detail = string.Join(", ", pf.Take(15).Select(e => Heuristics.FileName(e.Path))) + (pf.Count > 15 ? "…" : ""),
                 Why = "Windows elimina da solo i .pf più vecchi solo quando sono più di 1024: cancellazioni a mano servono a togliere le tracce di un programma.",
                 Verify = "JournalTrace filtrato su C:\\Windows\\Prefetch; orario rispetto all'avvio di Minecraft."
             });
@@ -129,7 +129,7 @@ public sealed class DeletedRules : IRuleSet
         // Prefetch deletions are excluded here because they were already grouped above.
         foreach (var e in u.Entries.Where(x => x.Action == "Delete" && !x.Path.EndsWith(".pf", StringComparison.OrdinalIgnoreCase)))
         {
-            var name = Path.GetFileName(e.Path);
+            var name = Heuristics.FileName(e.Path);
             // System, updater and Recycle Bin paths are dropped before any check, so they never
             // reach even the summary list.
             if (Noise(e.Path)) continue;
@@ -203,7 +203,7 @@ public sealed class DeletedRules : IRuleSet
                 {
                     Id = "DEL_USN_RENAME_EXT", Category = "File eliminati", Severity = Severity.Suspicious,
                     Scope = ctx.ScopeOf(n.TimeUtc), TimeUtc = n.TimeUtc, Path = n.Path,
-                    Title = $"Eseguibile rinominato con un'altra estensione: {Path.GetFileName(partner.Path)} → {Path.GetFileName(n.Path)}",
+                    Title = $"Eseguibile rinominato con un'altra estensione: {Heuristics.FileName(partner.Path)} → {Heuristics.FileName(n.Path)}",
                     Why = "Cambiare l'estensione nasconde un programma alle ricerche per .exe o .jar.",
                     Verify = "Apri il file con un editor esadecimale: un eseguibile inizia con MZ, un jar con PK."
                 });

@@ -40,7 +40,7 @@ public sealed class ExecutionRules : IRuleSet
         {
             // Process file names are upper-cased and de-duplicated so two instances of the same
             // executable are checked once.
-            var procNames = p.Minecraft.Processes.Select(x => Path.GetFileName(x.ExecutablePath).ToUpperInvariant()).Distinct();
+            var procNames = p.Minecraft.Processes.Select(x => Heuristics.FileName(x.ExecutablePath).ToUpperInvariant()).Distinct();
             foreach (var exe in procNames)
             {
                 // A one-minute margin before the game start allows for the prefetch write landing
@@ -61,7 +61,7 @@ public sealed class ExecutionRules : IRuleSet
         // BAM
         foreach (var b in p.Bam.Where(x => ctx.SinceBoot(x.LastRunUtc)))
         {
-            var name = Path.GetFileName(b.Path);
+            var name = Heuristics.FileName(b.Path);
             // A missing file and a random name are mutually exclusive findings, but the risky-tool
             // check below runs in both cases.
             if (!b.FileExists)
@@ -110,7 +110,7 @@ public sealed class ExecutionRules : IRuleSet
             {
                 Id = "EXE_RISKY_TOOL", Category = "Esecuzioni", Severity = Severity.Suspicious,
                 Scope = ctx.ScopeOf(u.LastRunUtc), TimeUtc = u.LastRunUtc, Path = u.Path,
-                Title = $"{Path.GetFileName(u.Path)} avviato da Explorer (UserAssist)",
+                Title = $"{Heuristics.FileName(u.Path)} avviato da Explorer (UserAssist)",
                 Detail = $"Avvii totali: {u.RunCount}",
                 Why = risky,
                 Verify = "Prefetch e BAM per conferma."

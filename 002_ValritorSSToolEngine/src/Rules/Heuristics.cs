@@ -39,7 +39,7 @@ internal static class Heuristics
     /// </summary>
     public static string? Risky(string fileOrExe)
     {
-        var name = Path.GetFileNameWithoutExtension(fileOrExe);
+        var name = Path.GetFileNameWithoutExtension(FileName(fileOrExe));
         return RiskyTools.TryGetValue(name, out var h) ? h : null;
     }
 
@@ -50,7 +50,7 @@ internal static class Heuristics
     /// </summary>
     public static bool RandomLooking(string fileName)
     {
-        var n = Path.GetFileNameWithoutExtension(fileName);
+        var n = Path.GetFileNameWithoutExtension(FileName(fileName));
         if (Regex.IsMatch(n, @"^[0-9a-fA-F]{8,}$")) return true;
         return Regex.IsMatch(n, @"^[A-Za-z0-9]{10,}$")
                && n.Any(char.IsDigit) && n.Any(char.IsUpper) && n.Any(char.IsLower);
@@ -61,6 +61,12 @@ internal static class Heuristics
     /// behave the same for either path form.
     /// </summary>
     public static string Norm(string p) => p.Replace('/', '\\').ToLowerInvariant();
+
+    /// <summary>
+    /// The name after the last backslash or slash. Package paths are Windows paths, which
+    /// System.IO.Path does not split on other systems.
+    /// </summary>
+    public static string FileName(string p) => p[(p.LastIndexOfAny(['\\', '/']) + 1)..];
 
     public static bool IsScriptOrExe(string path)
     {

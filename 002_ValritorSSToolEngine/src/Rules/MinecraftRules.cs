@@ -64,7 +64,7 @@ public sealed class MinecraftRules : IRuleSet
 
             foreach (var dll in p.LoadedModules)
             {
-                var name = Path.GetFileName(dll).ToLowerInvariant();
+                var name = Heuristics.FileName(dll).ToLowerInvariant();
                 // A module counts as an overlay if its file name contains a key, or if any folder
                 // in its path starts with one (for example "...\\steam\\...").
                 var overlay = KnownOverlays.Any(k => name.Contains(k) || Heuristics.Norm(dll).Contains("\\" + k));
@@ -79,8 +79,8 @@ public sealed class MinecraftRules : IRuleSet
                     Severity = overlay ? Severity.Info : signed == false ? Severity.Warning : Severity.Suspicious,
                     Scope = Scope.InInstance,
                     Path = dll,
-                    Title = overlay ? $"Overlay di registrazione in Minecraft: {Path.GetFileName(dll)}"
-                                    : $"DLL non riconosciuta in Minecraft: {Path.GetFileName(dll)}",
+                    Title = overlay ? $"Overlay di registrazione in Minecraft: {Heuristics.FileName(dll)}"
+                                    : $"DLL non riconosciuta in Minecraft: {Heuristics.FileName(dll)}",
                     Why = overlay ? null : "Una DLL fuori da Windows e da Java dentro il gioco può essere un overlay legittimo o un cheat iniettato.",
                     Verify = overlay ? null : "Firma digitale, hash su VirusTotal, quando è comparsa nel journal (JournalTrace).",
                 });
@@ -101,7 +101,7 @@ public sealed class MinecraftRules : IRuleSet
                 Scope = ctx.ScopeOf(f?.CreatedUtc),
                 TimeUtc = f?.CreatedUtc,
                 Path = exe,
-                Title = $"{(isDll ? "DLL" : "Eseguibile o script")} nella cartella del gioco: {Path.GetFileName(exe)}",
+                Title = $"{(isDll ? "DLL" : "Eseguibile o script")} nella cartella del gioco: {Heuristics.FileName(exe)}",
                 Why = "Minecraft non ha bisogno di .exe o script nella sua cartella. Nomi come JavaUpdate.exe servono a mimetizzare autoclicker e loader.",
                 Verify = "Prefetch e BAM per l'esecuzione; firma, hash e stringhe del file (MeowImportsChecker).",
             });
@@ -116,7 +116,7 @@ public sealed class MinecraftRules : IRuleSet
                 Scope = ctx.ScopeOf(mod.CreatedUtc),
                 TimeUtc = mod.CreatedUtc,
                 Path = mod.Path,
-                Title = $"Mod Weave: {Path.GetFileName(mod.Path)}",
+                Title = $"Mod Weave: {Heuristics.FileName(mod.Path)}",
                 Why = "Weave carica ogni jar di questa cartella dentro il gioco. Se non è di Valritor, è il posto ideale per un cheat.",
                 Verify = "Confronta con le mod ufficiali di Valritor; apri il jar con un decompiler (Recaf).",
             });

@@ -19,7 +19,7 @@ public sealed class SignatureRules : IRuleSet
         // findings.
         foreach (var (mod, weave) in pkg.Minecraft.Mods.Select(m => (m, false)).Concat(pkg.Minecraft.WeaveMods.Select(m => (m, true))))
         {
-            var name = Path.GetFileName(mod.Path);
+            var name = Heuristics.FileName(mod.Path);
             var known = mod.Sha1 is not null && ctx.KnownMods.Contains(mod.Sha1.ToLowerInvariant());
             // Mod records are looked up by SHA-1 only.
             var byHash = _hashes.ByHash(null, mod.Sha1);
@@ -38,7 +38,7 @@ public sealed class SignatureRules : IRuleSet
             // is 10).
             var sigs = p.MemoryDetections.Where(d => d.StartsWith("sig:")).Select(d => d[4..]).ToList();
             var maps = p.MemoryDetections.Where(d => d.StartsWith("manualmap:")).Select(d => d[10..]).ToList();
-            var who = Path.GetFileName(p.ExecutablePath);
+            var who = Heuristics.FileName(p.ExecutablePath);
             if (sigs.Count > 0)
                 Add(ctx, "MEM_CHEAT_SIGNATURE", Severity.Critical, null, p.StartUtc,
                     $"Cheat nella memoria di {who}: {string.Join(", ", sigs)}",
@@ -57,7 +57,7 @@ public sealed class SignatureRules : IRuleSet
 
         foreach (var f in pkg.Files)
         {
-            var name = Path.GetFileName(f.Path);
+            var name = Heuristics.FileName(f.Path);
             // No suffix when the origin is missing or "Esecuzione"; other origins are appended in
             // parentheses.
             var where = f.Origin is null or "Esecuzione" ? "" : $" ({f.Origin})";
@@ -135,7 +135,7 @@ public sealed class SignatureRules : IRuleSet
     /// </summary>
     private static void JarFindings(AnalysisContext ctx, string path, DateTime? time, List<string> det, bool known, string kind)
     {
-        var name = Path.GetFileName(path);
+        var name = Heuristics.FileName(path);
         // "client:" and "strong:" prefixes are 7 chars, "obf:" is 4.
         var clients = det.Where(d => d.StartsWith("client:")).Select(d => d[7..]).ToList();
         var strong = det.Where(d => d.StartsWith("strong:")).Select(d => d[7..]).ToList();

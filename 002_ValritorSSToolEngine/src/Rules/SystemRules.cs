@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Valritor.SSTool.Contracts;
 using Valritor.SSTool.Contracts.Artifacts;
-using Valritor.SSTool.Contracts.Evidence;
 
 namespace Valritor.SSTool.Engine.Rules;
 

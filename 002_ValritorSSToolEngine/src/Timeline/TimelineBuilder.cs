@@ -11,7 +11,7 @@ public static class TimelineBuilder
         var evs = new List<TimelineEvent> { new(ctx.BootUtc, "boot", "Avvio del PC", null) };
         if (ctx.GameStartUtc is { } gs) evs.Add(new(gs, "game", "Minecraft avviato", null));
         // Findings that are whitelisted, below Warn, untimed, or from before boot are left out.
-        foreach (var f in ctx.Findings.Where(f => f.TimeUtc != null && !f.Whitelisted && f.Severity >= Severity.Warn && ctx.SinceBoot(f.TimeUtc)))
+        foreach (var f in ctx.Findings.Where(f => f.TimeUtc != null && !f.Whitelisted && f.Severity >= Severity.Warning && ctx.SinceBoot(f.TimeUtc)))
             evs.Add(new(f.TimeUtc!.Value, "finding", f.Title, f.Severity));
         evs.Add(new(ctx.Package.StartedUtc, "scan", "Scan Valritor Analyzer", null));
         // OrderBy is stable, so events with equal times keep their insertion order: boot, game,

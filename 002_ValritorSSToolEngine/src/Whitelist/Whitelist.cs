@@ -49,8 +49,6 @@ public sealed class Whitelist
     {
         foreach (var f in findings)
         {
-            // Ok findings are never whitelisted.
-            if (f.Severity == Severity.Ok) continue;
             foreach (var (e, re) in _items)
             {
                 // An entry with FindingIds applies only to those ids. An entry with no ids applies
