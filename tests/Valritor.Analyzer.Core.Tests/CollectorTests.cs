@@ -3,8 +3,11 @@ using System.Security.Cryptography;
 using System.Text;
 using Snappier;
 using Valritor.Analyzer.Core.Modules.Accounts;
+using Valritor.Analyzer.Core.Modules.Deleted;
+using Valritor.Analyzer.Core.Modules.Execution;
 using Valritor.Analyzer.Core.Modules.Files;
 using Valritor.Analyzer.Core.Modules.Macros;
+using Valritor.Analyzer.Core.Modules.Minecraft;
 
 namespace Valritor.Analyzer.Core.Tests;
 
@@ -12,7 +15,7 @@ namespace Valritor.Analyzer.Core.Tests;
 /// The collector on files laid out in a temporary home. The tests change process-wide environment
 /// variables, so they stay in this one class, which xunit runs one test at a time.
 /// </summary>
-public sealed class CollectorTests
+public sealed class CollectorTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "valritor-home-" + Guid.NewGuid().ToString("N"));
 
@@ -23,6 +26,15 @@ public sealed class CollectorTests
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(_home, ".config"));
+        Environment.SetEnvironmentVariable("USERPROFILE", Path.Combine(_home, "profile"));
+    }
+
+    private readonly string _cwd = Environment.CurrentDirectory;
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = _cwd;
+        Directory.Delete(_home, recursive: true);
     }
 
     private string Write(string relative, string text) => Write(relative, Encoding.UTF8.GetBytes(text));
@@ -64,6 +76,7 @@ public sealed class CollectorTests
         LauncherAccounts();
         var corsair = CorsairFolder();
         var jar = Write("Desktop/clicker.jar", Jar(("a/KillAura.class", "KillAura")));
+        var exe = Write("games/launcher.exe", "MZ");
         var runner = new ScanRunner();
         var stages = new List<string>();
 
@@ -78,7 +91,61 @@ public sealed class CollectorTests
         Assert.Contains(pkg.Macros, m => m.Path == corsair);
         var facts = Assert.Single(pkg.Files, f => f.Path == jar);
         Assert.Equal(("Desktop", true), (facts.Origin, facts.Detections.Contains("strong:KillAura")));
+        Assert.Equal("Scansione profonda", pkg.Files.Single(f => f.Path == exe).Origin);
         Assert.True(pkg.FinishedUtc >= pkg.StartedUtc);
+    }
+
+    [Fact]
+    public void Minecraft_reports_game_folder_executables_mods_and_weave_mods_with_jar_hits()
+    {
+        // The game folders as the module expands them from %APPDATA% and %USERPROFILE%.
+        var game = Environment.ExpandEnvironmentVariables(@"%APPDATA%\.minecraft");
+        var weave = Environment.ExpandEnvironmentVariables(@"%USERPROFILE%\.weave\mods");
+        Directory.CreateDirectory(Path.Combine(game, "mods"));
+        Directory.CreateDirectory(Path.Combine(game, "versions"));
+        Directory.CreateDirectory(weave);
+        File.WriteAllText(Path.Combine(game, "JavaUpdate.exe"), "MZ");
+        File.WriteAllText(Path.Combine(game, "versions", "skipped.dll"), "MZ");
+        File.WriteAllBytes(Path.Combine(game, "mods", "fps.jar"), Jar(("meteordevelopment/meteorclient/Main.class", "AutoCrystal")));
+        File.WriteAllBytes(Path.Combine(weave, "weave.jar"), Jar(("a/A.class", "")));
+        var ctx = new ScanContext();
+
+        new MinecraftModule().Collect(ctx);
+
+        var mc = ctx.Package.Minecraft;
+        Assert.Equal([Path.Combine(game, "JavaUpdate.exe")], mc.GameDirExecutables);
+        Assert.Contains(Path.Combine(game, "JavaUpdate.exe"), ctx.InterestingFiles);
+        var mod = Assert.Single(mc.Mods);
+        Assert.Equal(["client:Meteor Client", "strong:AutoCrystal"], mod.Detections);
+        Assert.Equal(Convert.ToHexString(SHA1.HashData(File.ReadAllBytes(mod.Path))).ToLowerInvariant(), mod.Sha1);
+        Assert.Equal(Path.Combine(weave, "weave.jar"), Assert.Single(mc.WeaveMods).Path);
+        // No running java process can be listed without WMI: that ends as an error, not a process.
+        Assert.Empty(mc.Processes);
+        Assert.Contains(ctx.Package.Errors, e => e.StartsWith("Minecraft: "));
+    }
+
+    [Fact]
+    public void Prefetch_and_pca_files_are_read_from_the_windows_folder()
+    {
+        // Off Windows the Windows folder is empty, so the modules look under the working directory.
+        Environment.CurrentDirectory = Directory.CreateDirectory(_home).FullName;
+        Write("Prefetch/JAVAW.EXE-1A2B3C4D.pf", "");
+        Write("Prefetch/notes.txt", "");
+        var live = Write("tools/clicker.exe", "MZ");
+        var lines = $"{live}|2099-01-01 10:00:00.000\r\nC:\\Temp\\gone.exe|2026-12-01 09:30:15.250\r\nrotta\r\n";
+        Write("appcompat/pca/PcaAppLaunchDic.txt", Encoding.Unicode.GetBytes(lines));
+        var ctx = new ScanContext();
+
+        new PrefetchModule().Collect(ctx);
+        new PcaModule().Collect(ctx);
+
+        Assert.Equal((true, 1), (ctx.Package.PrefetchFolder.Exists, ctx.Package.PrefetchFolder.FileCount));
+        var pf = Assert.Single(ctx.Package.Prefetch);
+        Assert.Equal(("JAVAW.EXE-1A2B3C4D.pf", "JAVAW.EXE"), (pf.FileName, pf.ExecutableName));
+        Assert.Equal([(live, new DateTime(2099, 1, 1, 10, 0, 0, DateTimeKind.Utc), true), (@"C:\Temp\gone.exe", new DateTime(2026, 12, 1, 9, 30, 15, 250, DateTimeKind.Utc), false)],
+            ctx.Package.Pca.Select(p => (p.Path, p.TimeUtc, p.FileExists)));
+        // Only a launch since boot of a file that still exists goes on to FilesModule.
+        Assert.Equal([live], ctx.InterestingFiles);
     }
 
     [Fact]
