@@ -16,7 +16,7 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        // Started with a PIN (from the staff's link), the app types it in and submits it.
+        // Started with a PIN as its argument, the app types it in and submits it.
         var pin = e.Args.FirstOrDefault() ?? "";
         var view = new PinView(pin) { AutoStart = pin.Length > 0 };
         view.StartRequested += p => CheckPin(view, p);
