@@ -21,7 +21,7 @@ public sealed class PcaModule : IScanModule
             byte[] raw;
             using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var ms = new MemoryStream()) { fs.CopyTo(ms); raw = ms.ToArray(); }
-            // Il file è in UTF-16 su alcune build e in UTF-8 su altre: un secondo byte nullo dice UTF-16.
+            // Il file può essere in UTF-16 o in UTF-8: un secondo byte nullo indica UTF-16.
             var text = (raw.Length > 1 && raw[1] == 0 ? Encoding.Unicode : Encoding.UTF8).GetString(raw).TrimStart('\uFEFF');
             foreach (var line in text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
             {
