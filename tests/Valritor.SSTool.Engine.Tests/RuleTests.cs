@@ -25,6 +25,24 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void Minecraft_ranks_game_dlls_unsigned_or_unknown_above_signed_and_overlays_last()
+    {
+        var pkg = Package();
+        pkg.Minecraft.Processes.Add(new JavaProcessInfo
+        {
+            StartUtc = Boot.AddHours(1),
+            LoadedModules = [@"C:\Tools\inj.dll", @"C:\Tools\signed.dll", @"C:\Tools\unknown.dll", @"C:\Program Files\obs-studio\graphics-hook64.dll"],
+        });
+        pkg.Files.Add(new FileFacts { Path = @"C:\Tools\inj.dll", Exists = true, Signed = false });
+        pkg.Files.Add(new FileFacts { Path = @"C:\Tools\signed.dll", Exists = true, Signed = true });
+        var ctx = new AnalysisContext(pkg);
+
+        new MinecraftRules().Evaluate(ctx);
+
+        Assert.Equal([Severity.Suspicious, Severity.Warning, Severity.Suspicious, Severity.Info], ctx.Findings.Select(f => f.Severity));
+    }
+
+    [Fact]
     public void Bypass_maps_events_by_log_and_id_and_lowers_old_clears()
     {
         var pkg = Package();

@@ -70,13 +70,13 @@ public sealed class MinecraftRules : IRuleSet
                 var overlay = KnownOverlays.Any(k => name.Contains(k) || Heuristics.Norm(dll).Contains("\\" + k));
                 // Null when the file was not collected or its signature is unknown.
                 var signed = ctx.File(dll)?.Signed;
-                // Overlays are Info. An unknown DLL is Warning only when known to be unsigned;
-                // when signed or unknown it is Suspicious.
+                // Overlays are Info. An unknown DLL is Warning only when known to be signed;
+                // when unsigned or unknown it is Suspicious.
                 ctx.Add(new Finding
                 {
                     Id = overlay ? "MC_DLL_OVERLAY" : "MC_DLL_UNKNOWN",
                     Category = "Minecraft",
-                    Severity = overlay ? Severity.Info : signed == false ? Severity.Warning : Severity.Suspicious,
+                    Severity = overlay ? Severity.Info : signed == true ? Severity.Warning : Severity.Suspicious,
                     Scope = Scope.InInstance,
                     Path = dll,
                     Title = overlay ? $"Overlay di registrazione in Minecraft: {Heuristics.FileName(dll)}"
