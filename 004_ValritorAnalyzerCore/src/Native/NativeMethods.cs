@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 
 namespace Valritor.Analyzer.Core.Native;
 
@@ -75,6 +76,47 @@ internal static class NativeMethods
     [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
     private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WinTrustData pWVTData);
 
+    // Cataloghi di sistema: i file di Windows sono firmati nei .cat, non nel file stesso.
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private sealed class WinTrustCatalogInfo
+    {
+        public uint cbStruct = (uint)Marshal.SizeOf<WinTrustCatalogInfo>();
+        public uint dwCatalogVersion = 0;
+        public string? pcwszCatalogFilePath;
+        public string? pcwszMemberTag;
+        public string? pcwszMemberFilePath;
+        public IntPtr hMemberFile = IntPtr.Zero;
+        public IntPtr pbCalculatedFileHash = IntPtr.Zero;
+        public uint cbCalculatedFileHash = 0;
+        public IntPtr pcCatalogContext = IntPtr.Zero;
+        public IntPtr hCatAdmin;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct CatalogInfo
+    {
+        public uint cbStruct;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string wszCatalogFile;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern bool CryptCATAdminAcquireContext2(out IntPtr phCatAdmin, IntPtr pgSubsystem, string pwszHashAlgorithm, IntPtr pStrongHashPolicy, uint dwFlags);
+
+    [DllImport("wintrust.dll")]
+    private static extern bool CryptCATAdminCalcHashFromFileHandle2(IntPtr hCatAdmin, SafeFileHandle hFile, ref uint pcbHash, byte[] pbHash, uint dwFlags);
+
+    [DllImport("wintrust.dll")]
+    private static extern IntPtr CryptCATAdminEnumCatalogFromHash(IntPtr hCatAdmin, byte[] pbHash, uint cbHash, uint dwFlags, IntPtr phPrevCatInfo);
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern bool CryptCATCatalogInfoFromContext(IntPtr hCatInfo, ref CatalogInfo psCatInfo, uint dwFlags);
+
+    [DllImport("wintrust.dll")]
+    private static extern bool CryptCATAdminReleaseCatalogContext(IntPtr hCatAdmin, IntPtr hCatInfo, uint dwFlags);
+
+    [DllImport("wintrust.dll")]
+    private static extern bool CryptCATAdminReleaseContext(IntPtr hCatAdmin, uint dwFlags);
+
     /// <summary>Ritorna null se impossibile verificare. true = signed; false = unsigned/invalid/expired.</summary>
     public static bool? IsSigned(string path)
     {
@@ -91,9 +133,10 @@ internal static class NativeMethods
                 // -1 (INVALID_HANDLE_VALUE) as hwnd means no interactive UI is shown.
                 var ret = WinVerifyTrust(new IntPtr(-1),
                     WintrustActionGenericVerifyV2, data);
-                // Any nonzero HRESULT, including "no signature", maps to false; null is reserved
-                // for exceptions thrown here.
-                return ret == 0; // 0 = S_OK, firma valida
+                // Any nonzero HRESULT, including "no signature", falls back to the system catalogs
+                // and maps to false when no catalog signs the file; null is reserved for
+                // exceptions thrown here.
+                return ret == 0 || IsCatalogSigned(path); // 0 = S_OK, firma valida
             }
             finally
             {
@@ -104,5 +147,48 @@ internal static class NativeMethods
             }
         }
         catch { return null; }
+    }
+
+    /// <summary>
+    /// Firma da catalogo: cerca l'hash SHA-256 del file nei cataloghi di sistema e verifica con
+    /// WinVerifyTrust il catalogo che lo contiene.
+    /// </summary>
+    private static bool IsCatalogSigned(string path)
+    {
+        if (!CryptCATAdminAcquireContext2(out var admin, IntPtr.Zero, "SHA256", IntPtr.Zero, 0)) return false;
+        var catalog = IntPtr.Zero;
+        var ptr = IntPtr.Zero;
+        try
+        {
+            var hash = new byte[64];
+            var size = (uint)hash.Length;
+            using (var file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                if (!CryptCATAdminCalcHashFromFileHandle2(admin, file, ref size, hash, 0)) return false;
+            catalog = CryptCATAdminEnumCatalogFromHash(admin, hash, size, 0, IntPtr.Zero);
+            var info = new CatalogInfo { cbStruct = (uint)Marshal.SizeOf<CatalogInfo>() };
+            if (catalog == IntPtr.Zero || !CryptCATCatalogInfoFromContext(catalog, ref info, 0)) return false;
+            var member = new WinTrustCatalogInfo
+            {
+                pcwszCatalogFilePath = info.wszCatalogFile,
+                // The catalog lists its members by the upper-case hex of their hash.
+                pcwszMemberTag = Convert.ToHexString(hash, 0, (int)size),
+                pcwszMemberFilePath = path,
+                hCatAdmin = admin,
+            };
+            ptr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustCatalogInfo>());
+            Marshal.StructureToPtr(member, ptr, false);
+            // pFile is the union's pointer; 2 = WTD_CHOICE_CATALOG.
+            return WinVerifyTrust(new IntPtr(-1), WintrustActionGenericVerifyV2, new WinTrustData { dwUnionChoice = 2, pFile = ptr }) == 0;
+        }
+        finally
+        {
+            if (ptr != IntPtr.Zero)
+            {
+                Marshal.DestroyStructure<WinTrustCatalogInfo>(ptr);
+                Marshal.FreeHGlobal(ptr);
+            }
+            if (catalog != IntPtr.Zero) CryptCATAdminReleaseCatalogContext(admin, catalog, 0);
+            CryptCATAdminReleaseContext(admin, 0);
+        }
     }
 }

@@ -186,7 +186,8 @@ public sealed class FilesModule : IScanModule
         {
             // Throws when the file has no embedded signature; the catch leaves the signer fields
             // unset.
-            using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+            using var signed = X509Certificate.CreateFromSignedFile(path);
+            using var cert = new X509Certificate2(signed);
             facts.Signer = cert.GetNameInfo(X509NameType.SimpleName, false);
             facts.SignerThumbprint = cert.Thumbprint;
             facts.SignerSerial = cert.SerialNumber;

@@ -36,7 +36,7 @@ public sealed class MinecraftModule : IScanModule
             java.GameDir = ArgValue(args, "--gameDir");
             java.Version = ArgValue(args, "--version")
                         ?? (java.CommandLine.Contains("1.8.9") ? "1.8.9" : null);
-            try { java.WindowTitle = Process.GetProcessById(java.Pid).MainWindowTitle; }
+            try { using var proc = Process.GetProcessById(java.Pid); java.WindowTitle = proc.MainWindowTitle; }
             catch { }
             foreach (var a in args)
             {

@@ -68,7 +68,7 @@ public static class PeTools
                     if (thunk == 0) break;
                     // The top bit marks an ordinal import; the low 16 bits are the ordinal.
                     string fn = (pe32p ? (thunk & 0x8000000000000000) != 0 : (thunk & 0x80000000) != 0)
-                        ? "ord" + (thunk & 0xFFFF) : Name(b, Off((uint)(thunk & 0x7FFFFFFF)) + 2);
+                        ? "ord" + (thunk & 0xFFFF) : Name(b, Off((uint)(thunk & 0x7FFFFFFF)) is >= 0 and var h ? h + 2 : -1);
                     entries.Add(dll + "." + fn.ToLowerInvariant());
                     t += pe32p ? 8 : 4;
                 }
