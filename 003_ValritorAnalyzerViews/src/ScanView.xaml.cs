@@ -44,6 +44,9 @@ public partial class ScanView : UserControl
         // a late tick from overwriting that 100.
         _tick.Tick += (_, _) => { if (!_done) Pct.Text = ((int)Math.Min(99, _clock.Elapsed.TotalSeconds / 120 * 100)).ToString(); };
         _tick.Start();
+        // The timer ticks only while the view is shown, so a view replaced before "Done" is let go.
+        Loaded += (_, _) => { if (!_done) _tick.Start(); };
+        Unloaded += (_, _) => _tick.Stop();
 
         foreach (var (name, detail) in Groups)
         {
