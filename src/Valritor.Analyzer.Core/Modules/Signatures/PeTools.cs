@@ -24,8 +24,7 @@ public static class PeTools
             int pe = BitConverter.ToInt32(b, 0x3c);
             // 0x00004550 is "PE\0\0" read little-endian.
             if (pe <= 0 || pe + 24 > b.Length || BitConverter.ToUInt32(b, pe) != 0x00004550) return null;
-            // Despite the name, this holds the section count from the COFF header.
-            int machineNext = BitConverter.ToUInt16(b, pe + 6), optSize = BitConverter.ToUInt16(b, pe + 20);
+            int sectionCount = BitConverter.ToUInt16(b, pe + 6), optSize = BitConverter.ToUInt16(b, pe + 20);
             int optOff = pe + 24;
             // 0x20b marks PE32+; its larger optional header shifts the data directories by 16
             // bytes.
@@ -42,7 +41,7 @@ public static class PeTools
                 return -1;
             }
             int secOff = optOff + optSize;
-            for (int i = 0; i < machineNext; i++)
+            for (int i = 0; i < sectionCount; i++)
             {
                 int p = secOff + i * 40;
                 secs.Add((BitConverter.ToUInt32(b, p + 12), BitConverter.ToUInt32(b, p + 8),
