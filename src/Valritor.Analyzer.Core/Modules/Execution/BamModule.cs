@@ -34,8 +34,7 @@ public sealed class BamModule : IScanModule
                     // The first 8 bytes are a FILETIME of the last run; shorter blobs are skipped.
                     if (user.GetValue(value) is not byte[] blob || blob.Length < 8) continue;
 
-                    string ntPath = value;
-                    string dos = NativeMethods.DeviceToDos(ntPath);
+                    string dos = NativeMethods.DeviceToDos(value);
                     bool exists = File.Exists(dos);
                     ctx.Package.Bam.Add(new BamEntry
                     {

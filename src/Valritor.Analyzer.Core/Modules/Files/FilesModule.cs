@@ -61,7 +61,7 @@ public sealed class FilesModule : IScanModule
                     string ext = fi.Extension;
                     // The extension keeps its case here; both sets ignore case, and the .jar test
                     // does too.
-                    if (!FilesModule.Pe.Contains(ext) && !FilesModule.Script.Contains(ext) && !ext.Equals(".jar", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!Pe.Contains(ext) && !Script.Contains(ext) && !ext.Equals(".jar", StringComparison.OrdinalIgnoreCase)) continue;
                     if (fi.LastWriteTimeUtc < cutoff && fi.CreationTimeUtc < cutoff) continue;
                     if (seen.Add(fi.FullName)) extra.Add((fi.FullName, origin));
                 }
@@ -88,7 +88,7 @@ public sealed class FilesModule : IScanModule
                     foreach (string it in Directory.EnumerateFiles(sid, "$R*"))
                     {
                         string ext = Path.GetExtension(it);
-                        if (!FilesModule.Pe.Contains(ext) && !FilesModule.Script.Contains(ext) && !ext.Equals(".jar", StringComparison.OrdinalIgnoreCase)) continue;
+                        if (!Pe.Contains(ext) && !Script.Contains(ext) && !ext.Equals(".jar", StringComparison.OrdinalIgnoreCase)) continue;
                         // seen.Add runs before the cap check, so a file past the cap is still
                         // marked as seen.
                         if (seen.Add(it) && extra.Count < 300) extra.Add((it, "Cestino"));
@@ -147,7 +147,7 @@ public sealed class FilesModule : IScanModule
                 string path = Environment.ExpandEnvironmentVariables(a.Path);
                 // A file is checked before a folder; if neither exists, no trace is added.
                 DateTime? time = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : Directory.Exists(path) ? Directory.GetLastWriteTimeUtc(path) : null;
-                if (time.HasValue) ctx.Package.Traces.Add(new Valritor.SSTool.Contracts.Artifacts.TraceHit { Kind = "File", Name = a.Name, Detail = path, TimeUtc = time });
+                if (time.HasValue) ctx.Package.Traces.Add(new TraceHit { Kind = "File", Name = a.Name, Detail = path, TimeUtc = time });
             }
             catch { }
         }
@@ -174,7 +174,7 @@ public sealed class FilesModule : IScanModule
                 // Substring match: a catalog domain also matches any longer name that contains it,
                 // such as a subdomain.
                 if (dns.Contains(domain.ToLowerInvariant()))
-                    ctx.Package.Traces.Add(new Valritor.SSTool.Contracts.Artifacts.TraceHit { Kind = "DNS", Name = domain, Detail = "Dominio nella cache DNS di Windows: il PC lo ha contattato da poco (dall'avvio o nelle ultime ore)." });
+                    ctx.Package.Traces.Add(new TraceHit { Kind = "DNS", Name = domain, Detail = "Dominio nella cache DNS di Windows: il PC lo ha contattato da poco (dall'avvio o nelle ultime ore)." });
             }
         }
         catch (Exception ex) { ctx.Error(Name, $"cache DNS: {ex.Message}"); }

@@ -19,14 +19,14 @@ public sealed class MinecraftModule : IScanModule
     /// Extensions are compared lower-cased, so the list must be in lower case.
     /// </summary>
     private static readonly string[] ScriptOrExe = { ".exe", ".bat", ".cmd", ".ps1", ".vbs", ".ahk", ".py", ".pyw", ".scr", ".com", ".dll" };
-    private static readonly System.Collections.Generic.HashSet<string> SkipDirs = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> SkipDirs = new(StringComparer.OrdinalIgnoreCase)
     { "assets", "runtime", "logs", "screenshots", "saves", "resourcepacks", "shaderpacks", "natives", "bin", "crash-reports", "versions", "libraries" };
 
     public void Collect(ScanContext ctx)
     {
         var info = ctx.Package.Minecraft;
         // The default .minecraft is always scanned, even with no running game.
-        var dirs = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        var dirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             Util.Env(@"%APPDATA%\.minecraft")
         };
@@ -117,7 +117,7 @@ public sealed class MinecraftModule : IScanModule
     private static IEnumerable<string> ForeignModules(ScanContext ctx, JavaProcessInfo p)
     {
         var found = new List<string>();
-        var windows = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows).ToLowerInvariant();
+        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows).ToLowerInvariant();
         // Two levels up from java.exe, e.g. a bundled runtime's root, whose modules are treated as
         // its own.
         var gameRoot = (Path.GetDirectoryName(Path.GetDirectoryName(p.ExecutablePath) ?? "") ?? "").ToLowerInvariant();

@@ -79,7 +79,7 @@ public static class MemoryScanner
                 {
                     // At least 0x200 bytes must be read before the header fields are trusted.
                     if (ReadProcessMemory(h, mbi.BaseAddress, head, head.Length, out var got) && got.ToInt64() >= 0x200
-                        && head[0] == (byte)'M' && head[1] == (byte)'Z')
+                        && head[0] == 'M' && head[1] == 'Z')
                     {
                         int lfanew = BitConverter.ToInt32(head, 0x3c);
                         // The bound keeps all four "PE\0\0" bytes inside the 4096-byte header
