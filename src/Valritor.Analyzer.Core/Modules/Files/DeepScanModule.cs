@@ -86,7 +86,7 @@ public sealed class DeepScanModule : IScanModule
                     if (fi.LastWriteTimeUtc < since && fi.CreationTimeUtc < since) continue;
                     // Over 80 MiB (83,886,080 bytes) is skipped. have.Add marks the path before
                     // inspection, so a file that then fails is not retried.
-                    if (fi.Length > 80L * 1024 * 1024 || !have.Add(fi.FullName)) continue;
+                    if (fi.Length > FilesModule.MaxRead || !have.Add(fi.FullName)) continue;
                     inspected++;
 
                     FileFacts facts = new() { Path = fi.FullName, Exists = true, Size = fi.Length, CreatedUtc = fi.CreationTimeUtc, ModifiedUtc = fi.LastWriteTimeUtc, Origin = "Scansione profonda" };

@@ -19,7 +19,7 @@ public sealed class FilesModule : IScanModule
     private const int MaxExtra = 200;
 
     /// <summary>Dimensione oltre cui un file non viene letto per l'esame firme.</summary>
-    private const long MaxRead = 80L * 1024 * 1024;
+    internal const long MaxRead = 80L * 1024 * 1024;
 
     /// <summary>Tempo oltre cui i file restanti vengono solo hashati, senza esame firme.</summary>
     private static readonly TimeSpan Budget = TimeSpan.FromSeconds(90);
