@@ -43,7 +43,7 @@ public sealed class DeepScanModule : IScanModule
         // Seeded with paths already in the package and this process's own executable, so no file
         // is reported twice and the tool never inspects itself.
         HashSet<string> have = new(ctx.Package.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase) { Environment.ProcessPath ?? "" };
-        int inspected = 0, reported = 0;
+        int reported = 0;
 
         // Radici: prima il profilo utente, poi ogni disco fisso.
         List<string> roots = [Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)];
@@ -87,7 +87,6 @@ public sealed class DeepScanModule : IScanModule
                     // Over 80 MiB (83,886,080 bytes) is skipped. have.Add marks the path before
                     // inspection, so a file that then fails is not retried.
                     if (fi.Length > FilesModule.MaxRead || !have.Add(fi.FullName)) continue;
-                    inspected++;
 
                     FileFacts facts = new() { Path = fi.FullName, Exists = true, Size = fi.Length, CreatedUtc = fi.CreationTimeUtc, ModifiedUtc = fi.LastWriteTimeUtc, Origin = "Scansione profonda" };
                     try
