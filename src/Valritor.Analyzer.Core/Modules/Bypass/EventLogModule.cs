@@ -12,9 +12,9 @@ public sealed class EventLogModule : IScanModule
     /// SinceBootOnly limits a query to events at or after ctx.BootTimeUtc; MustContain, when set,
     /// keeps only events whose text holds that substring, ignoring case.
     /// </summary>
-    private sealed record Q(string Log, int Id, bool SinceBootOnly, string? MustContain = null);
+    private sealed record Query(string Log, int Id, bool SinceBootOnly, string? MustContain = null);
 
-    private static readonly Q[] Queries =
+    private static readonly Query[] Queries =
     {
         new("System", 104, false),                         // system log cleared
         new("Security", 1102, false),                      // security log cleared

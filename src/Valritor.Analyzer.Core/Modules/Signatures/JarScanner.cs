@@ -47,9 +47,9 @@ public static class JarScanner
             var names = new StringBuilder();
             int classes = 0, japanese = 0, numeric = 0, fullwidthNames = 0;
             // Recursion is capped at one level: nested jars are only expanded when depth is 0.
-            void Read(ZipArchive db, int depth)
+            void Read(ZipArchive zip, int depth)
             {
-                foreach (var e in db.Entries)
+                foreach (var e in zip.Entries)
                 {
                     names.Append(e.FullName).Append('\n');
                     if (e.FullName.EndsWith(".class", StringComparison.OrdinalIgnoreCase))
