@@ -268,8 +268,8 @@ namespace Valritor.Analyzer.Views
                     // A one-second cycle: visible for the first half, hidden for the second,
                     // repeating forever.
                     var blink = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever, Duration = TimeSpan.FromSeconds(1) };
-                    blink.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.Zero)));
-                    blink.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.5))));
+                    blink.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+                    blink.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.5))));
                     c.BeginAnimation(OpacityProperty, blink);
                 }
                 else { c.BeginAnimation(OpacityProperty, null); c.Opacity = 0; }

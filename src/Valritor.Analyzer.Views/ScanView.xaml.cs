@@ -57,7 +57,7 @@ public partial class ScanView : UserControl
 
             // Rows start dim and "waiting"; SetStage turns the reported one to "scanning" with a
             // pulsing dot.
-            var dot = new Ellipse { Width = 8, Height = 8, Fill = (Brush)new SolidColorBrush(Color.FromRgb(58, 54, 68)), HorizontalAlignment = HorizontalAlignment.Left };
+            var dot = new Ellipse { Width = 8, Height = 8, Fill = new SolidColorBrush(Color.FromRgb(58, 54, 68)), HorizontalAlignment = HorizontalAlignment.Left };
             var label = new TextBlock { FontSize = 13.5, Foreground = (Brush)FindResource("Dim") };
             label.Inlines.Add(new Run(name));
             label.Inlines.Add(new Run($"  ·  {detail}") { Foreground = new SolidColorBrush(Color.FromRgb(74, 69, 85)) });
