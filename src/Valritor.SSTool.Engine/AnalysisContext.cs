@@ -4,7 +4,7 @@ using Valritor.SSTool.Contracts.Artifacts;
 namespace Valritor.SSTool.Engine;
 
 /// <summary>
-/// Shared, query-able view of the tier-0 package. Created once per analysis; rules take it.
+/// Shared, query-able view of the package. Created once per analysis; rules take it.
 /// Pure: no I/O, no clock — but rules understand "in instance" relative to `gameStart`.
 /// </summary>
 public sealed class AnalysisContext
