@@ -13,7 +13,7 @@ public sealed class SystemRules : IRuleSet
     /// Each entry maps a service to the severity of its finding and the explanation shown to the
     /// user.
     /// </summary>
-    private static readonly Dictionary<string, (Severity, string)> Services =
+    private static readonly Dictionary<string, (Severity Severity, string Why)> Services =
         new(StringComparer.OrdinalIgnoreCase)
         {
             ["SysMain"] = (Severity.Critical, "SysMain scrive il Prefetch: se è fermo, i programmi eseguiti non lasciano traccia."),
@@ -51,11 +51,11 @@ public sealed class SystemRules : IRuleSet
             {
                 ctx.Add(new Finding
                 {
-                    Id = "SYS_SERVICE_STOPPED", Category = "Sistema", Severity = meta.Item1,
+                    Id = "SYS_SERVICE_STOPPED", Category = "Sistema", Severity = meta.Severity,
                     Scope = Scope.System,
                     Title = $"Servizio {s.Name} {(down ? "fermo" : "")}{(down && disabled ? " e " : "")}{(disabled ? "disattivato" : "")}",
                     Detail = $"Stato: {s.State}, avvio: {s.StartMode}",
-                    Why = meta.Item2,
+                    Why = meta.Why,
                     Verify = "services.msc o `sc query`; cerca nel registro eventi System (7036/7040) quando è cambiato.",
                 });
             }
